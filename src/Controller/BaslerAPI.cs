@@ -786,7 +786,7 @@ internal static class BaslerAPI
             var pixelType = grabResult.PixelTypeValue;
             Console.WriteLine($"OG pixel type: {grabResult.PixelTypeValue}");
 
-            return new BaslerImageData(width, height, stride, pixelType, byteArr.ToList());
+            return new BaslerImageData(width, height, stride, (BaslerPixelType)pixelType, byteArr.ToList());
         }
     }
 

@@ -69,7 +69,7 @@ internal static class BaslerAPIUtils
     /// <param name="value">Value in Integer format.</param>
     /// <param name="parameter">Device parameter that will be evaluated.</param>
     /// <returns>Adjusted value if required.</returns>
-    internal static int GetParameterWithinLimits(ICamera basler, int value, IntegerName parameter)
+    internal static int GetParameterWithinLimits(this ICamera basler, int value, IntegerName parameter)
     {
         if (!ParameterExists(basler, parameter))
         {
