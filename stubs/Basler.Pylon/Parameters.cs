@@ -9,8 +9,6 @@ public abstract class ParameterName
     public string Name { get; }
 
     protected ParameterName(string name) => Name = name;
-
-    public override string ToString() => Name;
 }
 
 public sealed class IntegerName(string name) : ParameterName(name);
@@ -32,8 +30,6 @@ public sealed class EnumEntryName(EnumName parameter, string value)
     public string Value { get; } = value;
 
     public static implicit operator string(EnumEntryName entry) => entry.Value;
-
-    public override string ToString() => Value;
 }
 
 public static class PLCamera
