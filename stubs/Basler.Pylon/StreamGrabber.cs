@@ -119,7 +119,7 @@ public class StreamGrabber
         _stopRequested = false;
         _grabbingDevice = device;
         device.IsGrabbing = true;
-        _grabThread = new Thread(() => RunGrabLoop(device)) { IsBackground = true };
+        _grabThread = new Thread(RunGrabLoop) { IsBackground = true };
         _grabThread.Start();
     }
 
@@ -135,8 +135,9 @@ public class StreamGrabber
         Finish(GrabStopReason.UserRequest, string.Empty);
     }
 
-    private void RunGrabLoop(EmulatedDevice device)
+    private void RunGrabLoop()
     {
+        var device = _grabbingDevice!;
         while (!_stopRequested)
         {
             Thread.Sleep(device.FramePeriodMilliseconds);
