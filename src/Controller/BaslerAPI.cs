@@ -618,7 +618,8 @@ internal static class BaslerAPI
 
     /// <summary>
     /// Same grab as Capture, but returns a converted bitmap instead of raw pixel data. An
-    /// unsuccessful grab result is also reported through the same wrapping catch.
+    /// unsuccessful grab result is also reported through the same wrapping catch. The grab result
+    /// is disposed once the bitmap holds its own copy, so its buffer goes back to the grabber.
     /// </summary>
     internal static Bitmap Capture2(ICamera basler, int timeout)
     {
@@ -629,7 +630,7 @@ internal static class BaslerAPI
 
         try
         {
-            var captured = grabber.GrabOne(timeout, TimeoutHandling.ThrowException);
+            using var captured = grabber.GrabOne(timeout, TimeoutHandling.ThrowException);
             if (captured.GrabSucceeded)
             {
                 return GetBitmapFromGrabResult(captured);
@@ -856,7 +857,7 @@ internal static class BaslerAPI
 
     /// <summary>
     /// Create failures and write failures are wrapped separately, so the message shows which step
-    /// failed.
+    /// failed. The file is closed whether or not the write succeeds.
     /// </summary>
     internal static void SaveBinary(string fileName, byte[] byteArray)
     {
@@ -878,8 +879,10 @@ internal static class BaslerAPI
         {
             throw new InvalidOperationException("Cannot write to file. " + e.Message);
         }
-
-        wrt.Close();
+        finally
+        {
+            wrt.Close();
+        }
     }
 
     internal static int GetAOIWidth(ICamera basler)

@@ -258,10 +258,18 @@ namespace BaslerManager.Controller
 
         /// <summary>
         /// Caller must hold _semaphore. Each call creates a fresh handle and subscribes its events,
-        /// and it replaces BaslerHandle without closing or unsubscribing the previous one.
+        /// after unsubscribing and closing the previous one, which raises no event then.
         /// </summary>
         private void ConnectNoLock(string serialNumber, int connectionTimeout = 1200)
         {
+            if (BaslerHandle != null)
+            {
+                BaslerHandle.CameraOpened -= OnCameraOpened;
+                BaslerHandle.CameraClosed -= OnCameraClosed;
+                BaslerHandle.ConnectionLost -= OnLinkConnectionLost;
+                BaslerHandle.Close();
+            }
+
             try
             {
                 BaslerHandle = BaslerDLL.GetBaslerHandle(serialNumber);
@@ -470,17 +478,17 @@ namespace BaslerManager.Controller
             _semaphore.Wait();
             try
             {
-                // Exposure is written before the pixel type, and a pixel type change can alter
-                // exposure, so the final exposure may differ from cameraProps.Exposure.
+                // Exposure is written after the pixel type, because a pixel type change can alter
+                // exposure.
                 Gain = cameraProps.Gain;
                 GainRed = cameraProps.GainRed;
                 GainGreen = cameraProps.GainGreen;
                 GainBlue = cameraProps.GainBlue;
                 Gamma = cameraProps.Gamma;
-                Exposure = cameraProps.Exposure;
                 
                 //First we modify pixel type, modification of pixel type can trigger exposure changes
                 SetPixelType(cameraProps);
+                Exposure = cameraProps.Exposure;
                 SetOrientationBaseNoLock(cameraProps.FlipX, cameraProps.FlipY);
                 // Binning is set before the AOI, because the valid width, height and offsets
                 // depend on the current binning.
@@ -613,9 +621,11 @@ namespace BaslerManager.Controller
                 // already running.
                 if (BaslerHandle.StreamGrabber.IsGrabbing)
                     return;
+                // The handlers are subscribed once the start has succeeded, so a failed start
+                // leaves none behind to be subscribed again.
+                BaslerAPI.StartLiveCapture(BaslerHandle, 1, 2);
                 BaslerHandle.StreamGrabber.GrabStopped += GrabStopped;
                 BaslerHandle.StreamGrabber.ImageGrabbed += ImageGrabbed;
-                BaslerAPI.StartLiveCapture(BaslerHandle, 1, 2);
             }
             finally
             {
@@ -688,11 +698,15 @@ namespace BaslerManager.Controller
                         return;
                     }
                     
+                    // With no handler, no bitmap is made, since nothing would dispose it.
+                    var onImageGrabbed = OnImageGrabbed;
+                    if (onImageGrabbed is null)
+                        return;
                     // Convert the grabbed buffer to a bitmap.
                     var bitmap = BaslerAPI.GetBitmapFromGrabResult(grabResult);
                     // Ownership of the bitmap passes to the handlers. The grab result is disposed
                     // right after they return, so they must not keep it.
-                    OnImageGrabbed?.Invoke(SerialNumber, bitmap);
+                    onImageGrabbed(SerialNumber, bitmap);
                 }
                 finally
                 {

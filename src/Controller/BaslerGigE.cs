@@ -215,7 +215,8 @@ internal static class BaslerGigE
         }
 
         // Where a selector exists, it must be on User before the Gamma value can be written. The
-        // method stops only when the selector is both read-only and not already on User.
+        // method stops only when the selector is both read-only and not already on User, and the
+        // selector is written only when it is not on User yet.
         if (BaslerAPIUtils.ParameterExists(basler, PLCamera.GammaSelector))
         {
             if (!basler.Parameters[PLCamera.GammaSelector].IsWritable
@@ -225,7 +226,8 @@ internal static class BaslerGigE
                 return;
             }
 
-            basler.Parameters[PLCamera.GammaSelector].SetValue(PLCamera.GammaSelector.User);
+            if (basler.Parameters[PLCamera.GammaSelector].GetValue() != PLCamera.GammaSelector.User)
+                basler.Parameters[PLCamera.GammaSelector].SetValue(PLCamera.GammaSelector.User);
         }
 
         // Writability is checked before the limits are read, so a read-only Gamma logs once and
@@ -832,10 +834,10 @@ internal static class BaslerGigE
 
         // A missing or unreadable offset reads as 0, so here it counts as no offset.
         var offsetX = GetAOIOffsetX(basler);
-        // The region must end inside the maximum width. For example, with maxWidth 1920 and
-        // offsetX 200, a width of 1800 gives 2000 > 1920 and is refused, leaving the old width in
-        // place.
-        if (offsetX + width > maxWidth)
+        // The region must end inside WidthMax. The maximum of Width already leaves out the current
+        // offset: for example, with WidthMax 1920 and offsetX 200, maxWidth is 1720, and a width
+        // of 1800 is brought down to 1720 above.
+        if (width > maxWidth)
         {
             Log.Warning("Cannot set width to {Width} with offsetX {Offset}, exceeds max width {MaxWidth}. OffsetX + Width > MaxWidth", width, offsetX, maxWidth);
             return;
@@ -905,9 +907,9 @@ internal static class BaslerGigE
         }
 
         var offsetY = GetAOIOffsetY(basler);
-        // The region must end inside the maximum height. For example, with maxHeight 1200 and
-        // offsetY 100, a height of 1150 gives 1250 > 1200 and is refused.
-        if (offsetY + height > maxHeight)
+        // The region must end inside HeightMax. For example, with HeightMax 1200 and offsetY 100,
+        // maxHeight is 1100, and a height of 1150 is brought down to 1100 above.
+        if (height > maxHeight)
         {
             Log.Warning("Cannot set height to {Height} with offsetY {Offset}, exceeds max height {HeightMax}. OffsetY + Height > MaxHeight", height, offsetY, maxHeight);
             return;
@@ -970,9 +972,10 @@ internal static class BaslerGigE
             return;
         }
 
-        // The maximum and the current width are both needed here, because the new offset has to
-        // fit alongside the width that is already set.
-        var maxWidth = GetMaxWidth(basler);
+        // WidthMax and the current width are both needed here, because the new offset has to fit
+        // alongside the width that is already set. The maximum of Width already leaves out the
+        // current offset, so it is not the bound for a new one.
+        var maxWidth = GetMaxSensorWidth(basler);
         if (maxWidth == -1)
         {
             Log.Error("Could not get Max Width to validate Offset X to set");
@@ -1049,7 +1052,7 @@ internal static class BaslerGigE
             return;
         }
 
-        var maxHeight = GetMaxHeight(basler);
+        var maxHeight = GetMaxSensorHeight(basler);
         if (maxHeight == -1)
         {
             Log.Error("Could not get Max Height to validate Offset Y to set");

@@ -573,11 +573,11 @@ internal static class BaslerUSB
         }
 
         var offsetX = GetAOIOffsetX(basler);
-        // The region must fit: OffsetX + Width <= maximum Width. For example, with offset 100,
-        // width 1200 and max 1280, the sum is 1300, which is over 1280, so the width is rejected
-        // and the camera keeps its old width. A missing OffsetX reads as 0, so the check then
-        // falls back to width <= max.
-        if (offsetX + width > maxWidth)
+        // The region must fit: OffsetX + Width <= WidthMax. The maximum of Width already leaves
+        // out the current OffsetX, so the width fits when it is within that maximum. For example,
+        // with WidthMax 1280 and offset 100, the maximum of Width is 1180: a width of 1200 is
+        // brought down to 1180 above, and the region ends at 1280.
+        if (width > maxWidth)
         {
             Log.Warning("Cannot set width to {Width} with offsetX {Offset}, exceeds max width {MaxWidth}. OffsetX + Width > MaxWidth", width, offsetX, maxWidth);
             return;
@@ -635,9 +635,9 @@ internal static class BaslerUSB
         }
 
         var offsetY = GetAOIOffsetY(basler);
-        // Same rule for the vertical axis: OffsetY + Height <= maximum Height. For example, offset
-        // 50 with height 1000 and max 1024 gives 1050, so it is rejected.
-        if (offsetY + height > maxHeight)
+        // Same rule for the vertical axis: the maximum of Height already leaves out the current
+        // OffsetY. For example, offset 50 with HeightMax 1024 allows heights up to 974.
+        if (height > maxHeight)
         {
             Log.Warning("Cannot set height to {Height} with offsetY {Offset}, exceeds max height {HeightMax}. OffsetY + Height > MaxHeight", height, offsetY, maxHeight);
             return;
@@ -689,9 +689,10 @@ internal static class BaslerUSB
             return;
         }
 
-        // Both the maximum and the current width must be readable before the offset is written. If
-        // either gives -1, the write is abandoned.
-        var maxWidth = GetMaxWidth(basler);
+        // Both WidthMax and the current width must be readable before the offset is written. If
+        // either gives -1, the write is abandoned. The maximum of Width is not the bound here,
+        // because it already leaves out the current offset.
+        var maxWidth = GetMaxSensorWidth(basler);
 
         if (maxWidth == -1)
         {
@@ -757,7 +758,7 @@ internal static class BaslerUSB
             return;
         }
 
-        var maxHeight = GetMaxHeight(basler);
+        var maxHeight = GetMaxSensorHeight(basler);
 
         if (maxHeight == -1)
         {

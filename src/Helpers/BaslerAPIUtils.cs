@@ -92,20 +92,18 @@ internal static class BaslerAPIUtils
             value = Math.Clamp(value, min, max);
         }
 
-        // The modulo is taken on the raw value and not on value minus min, so this only lines up
-        // with the device's grid when min is itself a multiple of inc. An increment of zero would
-        // throw here.
-        var mod = value % inc;
+        // The modulo is taken on value minus min, so the result lies on the device's grid even
+        // when min is not a multiple of inc. An increment of zero would throw here.
+        var mod = (value - min) % inc;
         if (mod != 0)
         {
-            // move on to the nearest step up or down
-            if (basler.Parameters[parameter].GetValue() > value)
+            // move on to the nearest step up or down; down when the step up would pass max
+            if (basler.Parameters[parameter].GetValue() > value || value + inc - mod > max)
             {
                 value -= mod;
             }
             else
             {
-                // Rounding up can land above max when max is not itself on the grid.
                 value += inc - mod;
             }
         }

@@ -48,8 +48,8 @@ namespace BaslerManager.Services
         /// </summary>
         private readonly ICollection<RetrievedBitmapSet> _bitmapsCollected;
         /// <summary>
-        /// Its count is the number of cameras in the current live round. It stays null until
-        /// StartLiveCapture runs, and frames that arrive before then are dropped.
+        /// Its count is the number of cameras in the current live round. It is null until
+        /// StartLiveCapture has started its cameras, and frames that arrive before then are dropped.
         /// </summary>
         private CountdownEvent? _bitmapCountdownEvent;
 
@@ -123,7 +123,8 @@ namespace BaslerManager.Services
         {
             var errorSum = true;
 
-            foreach (var camera in this._cameraCollection)
+            // A copy is iterated, since cameras can be registered or deregistered meanwhile.
+            foreach (var camera in this._cameraCollection.ToList())
             {
                 if (!camera.NeedsReconnection() || camera.AttemptReconnection())
                 {
@@ -145,25 +146,25 @@ namespace BaslerManager.Services
         /// </summary>
         private void OnBitmapGrabbed(string serialNumber, Bitmap bitmap)
         {
-            if (this._bitmapCountdownEvent == null)
-            {
-                Log.Debug("Bitmap countdown event is null");
-                bitmap.Dispose();
-                return;
-            }
-
-            // This check runs outside the lock, so a duplicate can still slip past it if two
-            // frames from one camera arrive at once.
-            var alreadyCollected = this._bitmapsCollected.Any(x => x.SerialNumber == serialNumber);
-
-            if (alreadyCollected)
-            {
-                bitmap.Dispose();
-                return;
-            }
-
+            // Every check runs inside the lock, so no duplicate slips past when two frames from
+            // one camera arrive at once, and StartLiveCapture cannot change the round meanwhile.
             lock(this._locker)
             {
+                if (this._bitmapCountdownEvent == null)
+                {
+                    Log.Debug("Bitmap countdown event is null");
+                    bitmap.Dispose();
+                    return;
+                }
+
+                var alreadyCollected = this._bitmapsCollected.Any(x => x.SerialNumber == serialNumber);
+
+                if (alreadyCollected)
+                {
+                    bitmap.Dispose();
+                    return;
+                }
+
                 var set = new RetrievedBitmapSet(serialNumber, bitmap);
                 this._bitmapsCollected.Add(set);
                 // Signal is called once per distinct camera. The event becomes set when every
@@ -222,11 +223,15 @@ namespace BaslerManager.Services
         private void OnBaslerConnectionLost(string serialNumber)
         {
             // Wakes the reconnection loop only if it is idle. Without this check, a second release
-            // would exceed the semaphore's maximum of one and throw.
-            if (this._reconnectionSemaphore.CurrentCount == 0)
+            // would exceed the semaphore's maximum of one and throw. The lock keeps two cameras
+            // that lose their link at once from both passing the check.
+            lock (this._reconnectionSemaphore)
             {
-                Log.Information("Resuming reconnection tasks...");
-                this._reconnectionSemaphore.Release();
+                if (this._reconnectionSemaphore.CurrentCount == 0)
+                {
+                    Log.Information("Resuming reconnection tasks...");
+                    this._reconnectionSemaphore.Release();
+                }
             }
 
             OnConnectionLost?.Invoke(serialNumber);
@@ -609,7 +614,7 @@ namespace BaslerManager.Services
             {
                 // Each camera retries independently, four attempts in total. If any camera fails
                 // for good, the aggregate error is rethrown with only the first inner message, and
-                // its bitmaps are lost.
+                // the bitmaps are disposed.
                 Parallel.For(0, CameraCollection.Count, idx =>
                 {
                     var retry = 3;
@@ -618,7 +623,9 @@ namespace BaslerManager.Services
                     {
                         try
                         {
+                            var placeholder = images[idx];
                             images[idx] = CameraCollection[idx].Capture(captureTimeout);
+                            placeholder.Dispose();
                         }
                         catch (Exception ex)
                         {
@@ -637,6 +644,7 @@ namespace BaslerManager.Services
             }
             catch (Exception ex)
             {
+                images.ForEach(image => image.Dispose());
                 throw new InvalidOperationException("One or more error occurred capturing all cameras. " + ex.InnerException!.Message);
             }
 
@@ -650,23 +658,33 @@ namespace BaslerManager.Services
                 throw new ArgumentNullException(nameof(serialNumbers));
             }
 
-            // The count comes from the input, including serial numbers that later fail to start. A
-            // round with a failed camera therefore never completes.
-            this._bitmapCountdownEvent = new CountdownEvent(serialNumbers.Count());
-            // Bitmaps left over from an unfinished earlier round are disposed here, because they
-            // were never handed to a subscriber.
-            ClearBitmapsCollected();
+            // Frames are dropped while the cameras start. Bitmaps left over from an unfinished
+            // earlier round are disposed here, because they were never handed to a subscriber.
+            lock (this._locker)
+            {
+                this._bitmapCountdownEvent = null;
+                ClearBitmapsCollected();
+            }
 
-            foreach (var serialNumber in serialNumbers)
+            // The count is the number of distinct cameras that started, so a serial number that
+            // fails to start, or appears twice, does not keep the round from completing.
+            var started = 0;
+            foreach (var serialNumber in serialNumbers.Distinct())
             {
                 try
                 {
                     this.StartLiveCapture(serialNumber);
+                    started++;
                 }
                 catch(Exception ex)
                 {
                     Log.Error(ex, "Cannot start live capture with camera '{SerialNumber}'", serialNumber);
                 }
+            }
+
+            lock (this._locker)
+            {
+                this._bitmapCountdownEvent = new CountdownEvent(started);
             }
         }
 

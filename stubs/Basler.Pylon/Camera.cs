@@ -126,7 +126,14 @@ public class Camera : ICamera
         CameraClosed?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Raised by the device when it is unplugged, on a thread of its own.</summary>
+    /// <summary>
+    /// Raised by the device when it is unplugged, on a thread of its own: a grab on this handle
+    /// ends with an error first, then the handle reports its lost connection.
+    /// </summary>
     internal void OnDeviceRemoved() =>
-        new Thread(() => ConnectionLost?.Invoke(this, EventArgs.Empty)) { IsBackground = true }.Start();
+        new Thread(() =>
+        {
+            StreamGrabber.OnDeviceRemoved();
+            ConnectionLost?.Invoke(this, EventArgs.Empty);
+        }) { IsBackground = true }.Start();
 }

@@ -3,9 +3,13 @@
 //
 // Cameras: by default one USB camera, serial number 40000001 (sensor 640 x 480, SFNC 2.0.0), and
 // one GigE camera, serial number 20000001 (sensor 800 x 600, SFNC 1.5.0 and its older parameter
-// names). The environment variable BASLER_EMULATED_CAMERAS replaces that list with
-// comma-separated TYPE:SERIAL pairs, TYPE being Usb or GigE: "Usb:40000001,GigE:20000001,GigE:20000002".
+// names, its gamma selector fixed on User). The environment variable BASLER_EMULATED_CAMERAS
+// replaces that list with comma-separated TYPE:SERIAL pairs, TYPE being Usb or GigE:
+// "Usb:40000001,GigE:20000001,GigE:20000002".
 // EmulatedDevice.Unplug and Plug pull a camera's cable and put it back.
+//
+// Region: the maximum of Width is WidthMax - OffsetX, and an OffsetX that would take the region past
+// WidthMax is refused (Height and OffsetY alike), WidthMax and HeightMax being the binned sensor.
 //
 // Test pattern: frame n (counted per camera from 0) holds at image pixel (x, y) the colour of the
 // binned sensor position sx = OffsetX + x, sy = OffsetY + y, the region being read from the right
@@ -66,11 +70,11 @@ public sealed class EmulatedDevice
         _heightMax = Add(new IntegerParameter(PLCamera.HeightMax.Name, this, _sensorHeight, 1, _sensorHeight) { ReadOnly = true });
         _width = Add(new IntegerParameter(PLCamera.Width.Name, this, _sensorWidth, MinimumSize, _sensorWidth, increment)
         {
-            LockedWhileGrabbing = true, Maximum = _widthMax.GetValue, Refuses = value => PastMaximum(value + _offsetX!.GetValue(), _widthMax)
+            LockedWhileGrabbing = true, Maximum = () => _widthMax.GetValue() - _offsetX!.GetValue()
         });
         _height = Add(new IntegerParameter(PLCamera.Height.Name, this, _sensorHeight, MinimumSize, _sensorHeight, 2)
         {
-            LockedWhileGrabbing = true, Maximum = _heightMax.GetValue, Refuses = value => PastMaximum(value + _offsetY!.GetValue(), _heightMax)
+            LockedWhileGrabbing = true, Maximum = () => _heightMax.GetValue() - _offsetY!.GetValue()
         });
         _offsetX = Add(new IntegerParameter(PLCamera.OffsetX.Name, this, 0, 0, 0, increment)
         {
@@ -111,7 +115,7 @@ public sealed class EmulatedDevice
         {
             Add(new FloatParameter(PLGigECamera.GainAbs.Name, this, 0, 0, 12));
             Add(new BooleanParameter(PLGigECamera.GammaEnable.Name, this, false));
-            Add(new EnumParameter(PLCamera.GammaSelector.Name, this, "User", "User", "sRGB"));
+            Add(new EnumParameter(PLCamera.GammaSelector.Name, this, "User", "User", "sRGB") { ReadOnly = true });
             Add(new FloatParameter(PLGigECamera.Gamma.Name, this, 1, 0.25, 4));
             Add(new EnumParameter(PLGigECamera.TemperatureSelector.Name, this, "Coreboard", "Coreboard"));
             Add(new FloatParameter(PLGigECamera.TemperatureAbs.Name, this, 38.5, -40, 120) { ReadOnly = true });

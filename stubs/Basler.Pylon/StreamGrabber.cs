@@ -73,7 +73,15 @@ internal sealed class GrabResult : IGrabResult
     /// <summary>Bytes per row: the rows are packed, with no padding.</summary>
     public int? ComputeStride() => IsValid ? Width * PixelDataConverter.BytesPerPixel(PixelTypeValue) : null;
 
-    public void Dispose() => _disposed = true;
+    /// <summary>What gives the result's buffer back to its grabber.</summary>
+    internal Action? Released { get; set; }
+
+    public void Dispose()
+    {
+        if (!_disposed)
+            Released?.Invoke();
+        _disposed = true;
+    }
 }
 
 public class StreamGrabber
@@ -82,6 +90,7 @@ public class StreamGrabber
     private Thread? _grabThread;
     private EmulatedDevice? _grabbingDevice;
     private volatile bool _stopRequested;
+    private int _buffersInUse;
 
     internal StreamGrabber(Camera camera) => _camera = camera;
 
@@ -90,18 +99,26 @@ public class StreamGrabber
 
     public bool IsGrabbing => _grabThread != null;
 
-    /// <summary>Exposes and reads out one frame; an exposure longer than the timeout times out.</summary>
+    /// <summary>
+    /// Exposes and reads out one frame; an exposure longer than the timeout times out. The frame
+    /// holds one of the handle's MaxNumBuffer buffers until its grab result is disposed.
+    /// </summary>
     public IGrabResult GrabOne(int timeoutMs, TimeoutHandling timeoutHandling)
     {
         if (IsGrabbing)
             throw new InvalidOperationException("The stream grabber is already grabbing.");
+        if (_buffersInUse >= _camera.Parameters[PLCameraInstance.MaxNumBuffer].GetValue())
+            throw new InvalidOperationException("Every buffer is held by a grab result that has not been disposed.");
 
         var device = _camera.Device;
         var exposureMs = device.ExposureMilliseconds;
         if (exposureMs <= timeoutMs)
         {
             Thread.Sleep(exposureMs);
-            return device.Grab();
+            var result = device.Grab();
+            Interlocked.Increment(ref _buffersInUse);
+            result.Released = () => Interlocked.Decrement(ref _buffersInUse);
+            return result;
         }
 
         Thread.Sleep(timeoutMs);
@@ -145,13 +162,16 @@ public class StreamGrabber
                 return;
             if (!_camera.IsConnected)
             {
-                Finish(GrabStopReason.ErrorOccured, "The device has been removed while grabbing.");
+                OnDeviceRemoved();
                 return;
             }
 
             ImageGrabbed?.Invoke(this, new ImageGrabbedEventArgs(device.Grab()));
         }
     }
+
+    /// <summary>Ends a grab with an error when its device is removed.</summary>
+    internal void OnDeviceRemoved() => Finish(GrabStopReason.ErrorOccured, "The device has been removed while grabbing.");
 
     /// <summary>Ends the grab once, whichever of Stop and the grab loop gets here first.</summary>
     private void Finish(GrabStopReason reason, string errorMessage)

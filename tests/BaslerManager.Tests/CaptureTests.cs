@@ -31,6 +31,10 @@ public class CaptureTests
         var all = service.CaptureAllCameras(1000);
         AssertPattern(all[0], usb);
         AssertPattern(all[1], gige);
+
+        // Each capture gives its grab buffer back, so there can be more than the camera's buffers.
+        for (var i = 0; i < 10; i++)
+            service.Capture(Usb, 1000).Dispose();
     }
 
     [Fact]
@@ -59,6 +63,13 @@ public class CaptureTests
         Assert.False(service.IsCameraGrabbing(Usb) || service.IsCameraGrabbing(GigE));
         lock (rounds)
             Assert.All(rounds, round => Assert.Equal([(GigE, 400), (Usb, 320)], round));
+
+        // A round counts the cameras that started, once each.
+        var usbOnly = new TaskCompletionSource<List<string>>();
+        service.OnBitmapCollectionUpdated += sets => usbOnly.TrySetResult(sets.Select(set => set.SerialNumber).ToList());
+        service.StartLiveCapture([Usb, Unknown, Usb]);
+        Assert.Equal([Usb], Await(usbOnly, 10));
+        service.StopLiveCapture([Usb]);
     }
 
     [Fact]

@@ -85,9 +85,12 @@ public class ConfigurationTests
         Assert.Equal(8, camera.OffsetX);
 
         camera.Width = maxWidth;
-        Assert.Equal(300, camera.Width);
+        Assert.Equal(maxWidth - 8, camera.Width);
         camera.OffsetX = maxWidth - 200;
         Assert.Equal(8, camera.OffsetX);
+        camera.Width = 200;
+        camera.OffsetX = maxWidth - 200;
+        Assert.Equal(maxWidth - 200, camera.OffsetX);
         camera.Height = 100;
         camera.OffsetY = camera.MaxImageSize.Height - 50;
         Assert.Equal(0, camera.OffsetY);

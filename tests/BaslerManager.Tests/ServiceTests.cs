@@ -1,3 +1,5 @@
+using Basler.Pylon;
+using BaslerManager.Controller;
 using BaslerManager.Enums;
 using BaslerManager.Services;
 using IDEA.Vision.Camera;
@@ -53,6 +55,16 @@ public class ServiceTests
         Assert.False(service.IsCameraOpen(Unknown, ReturnHandling.ReturnDefault));
         var error = Assert.Throws<InvalidOperationException>(() => service.IsCameraOpen(Unknown));
         Assert.Equal($"Basler with serial number '{Unknown}' is not registered.", error.Message);
+
+        // A second connect lets go of the first handle: once closed, the camera stays closed
+        // when its device goes and comes back.
+        service.OpenCamera(GigE);
+        ((BaslerController)service.CameraCollection.Single()).Connect(GigE);
+        service.CloseCamera(GigE);
+        EmulatedDevice.Unplug(GigE);
+        EmulatedDevice.Plug(GigE);
+        Thread.Sleep(2 * BaslerController.ReconnectionRetryDelayInMillis);
+        Assert.False(service.IsCameraOpen(GigE));
     }
 
     [Fact]
