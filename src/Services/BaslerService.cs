@@ -40,7 +40,7 @@ namespace BaslerManager.Services
         /// Volatile so the background loop sees the flag set by Dispose without a lock. The loop
         /// notices it within about one second.
         /// </summary>
-        private volatile bool _dispoingDisconnectionTask;
+        private volatile bool _disposingDisconnectionTask;
 
         /// <summary>
         /// Holds at most one set per serial number during a live-capture round. It is cleared after
@@ -71,7 +71,7 @@ namespace BaslerManager.Services
             // Long-running loop. It only ends after Dispose sets the flag, and it keeps running
             // for the whole life of the service.
             Task.Factory.StartNew(this.CheckCamerasDisconnectionTasks);
-            this._dispoingDisconnectionTask = false;
+            this._disposingDisconnectionTask = false;
         }
 
         #region Reconnection
@@ -85,7 +85,7 @@ namespace BaslerManager.Services
 
                 // Checked after every wait, so disposal is noticed whether the wait timed out or
                 // was released.
-                if (this._dispoingDisconnectionTask)
+                if (this._disposingDisconnectionTask)
                 {
                     break;
                 }
@@ -121,7 +121,7 @@ namespace BaslerManager.Services
         /// </summary>
         private bool ReconnectDisconnectedCameras()
         {
-            var errorSum = true;
+            var allReconnected = true;
 
             // A copy is iterated, since cameras can be registered or deregistered meanwhile.
             foreach (var camera in this._cameraCollection.ToList())
@@ -131,10 +131,10 @@ namespace BaslerManager.Services
                     continue;
                 }
 
-                errorSum = false;
+                allReconnected = false;
             }
 
-            return errorSum;
+            return allReconnected;
         }
         #endregion
 
@@ -258,13 +258,7 @@ namespace BaslerManager.Services
 
             // The cast assumes every entry in the collection is a BaslerController, which holds as
             // long as RegisterCamera is the only thing that adds entries.
-            var camera = (BaslerController?)this._cameraCollection.FirstOrDefault(x => x.SerialNumber == serialNumber);
-            if (camera == null)
-            {
-                return null;
-            }
-
-            return camera;
+            return (BaslerController?)this._cameraCollection.FirstOrDefault(x => x.SerialNumber == serialNumber);
         }
 
         /// <summary>
@@ -308,10 +302,9 @@ namespace BaslerManager.Services
             // if not registered, create basler object
             if (!IsCameraRegistered(serialNumber))
             {
-                this._cameraCollection.Add(new BaslerController(serialNumber));
-                // Reads back the entry that was just added so its events can be wired before any
-                // connect attempt can raise them.
-                var newBaslerCamera = (BaslerController)this._cameraCollection.Last()!;
+                // The events are wired before any connect attempt can raise them.
+                var newBaslerCamera = new BaslerController(serialNumber);
+                this._cameraCollection.Add(newBaslerCamera);
 
                 newBaslerCamera.OnConnected += this.OnBaslerConnected;
                 newBaslerCamera.OnDisconnected += this.OnBaslerDisconnected;
@@ -735,7 +728,7 @@ namespace BaslerManager.Services
             this.DeregisterAllCameras();
             // Set after the cameras are deregistered, so the loop may run one more pass over an
             // already empty collection.
-            this._dispoingDisconnectionTask = true;
+            this._disposingDisconnectionTask = true;
         }
     }
 }
