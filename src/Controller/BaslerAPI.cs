@@ -8,7 +8,6 @@ using BaslerManager.Models;
 using Basler.Pylon;
 using IDEA.Vision.Camera;
 using Serilog;
-using PixelFormat = Basler.Pylon.PixelType;
 
 
 namespace BaslerManager.Controller;
@@ -23,12 +22,12 @@ internal static class BaslerAPI
     /// because buffer sizes and strides are computed from it.
     /// </summary>
     private const int _outputNumOfChannels = 3; //BGR
-    private const PixelFormat _outputPixelType = PixelFormat.BGR8packed;
+    private const PixelType _outputPixelType = PixelType.BGR8packed;
     /// <summary>
     /// GDI+ Format24bppRgb stores bytes in B, G, R order in memory, which matches BGR8packed, so no
     /// channel swap is needed.
     /// </summary>
-    private const System.Drawing.Imaging.PixelFormat _bitmapOutputPixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb; //BGR
+    private const PixelFormat _bitmapOutputPixelFormat = PixelFormat.Format24bppRgb; //BGR
     private const string _noFlipFilterAlignment = "RG";
     private const string _flipInYFilterAlignment = "GB";
     private const string _flipInXFilterAlignment = "GR";
@@ -621,7 +620,7 @@ internal static class BaslerAPI
     /// unsuccessful grab result is also reported through the same wrapping catch. The grab result
     /// is disposed once the bitmap holds its own copy, so its buffer goes back to the grabber.
     /// </summary>
-    internal static Bitmap Capture2(ICamera basler, int timeout)
+    internal static Bitmap CaptureBitmap(ICamera basler, int timeout)
     {
         ValidateCamera(basler);
 
@@ -741,7 +740,7 @@ internal static class BaslerAPI
 
     /// <summary>
     /// The grabber is stopped before the mode changes back to SingleFrame, so that Capture and
-    /// Capture2 start from a stopped grabber.
+    /// CaptureBitmap start from a stopped grabber.
     /// </summary>
     internal static void StopLiveCapture(ICamera basler)
     {

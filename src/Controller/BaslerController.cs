@@ -598,7 +598,7 @@ namespace BaslerManager.Controller
             try
             {
                 ValidateConnection();
-                bitmap = BaslerAPI.Capture2(BaslerHandle, timeout);
+                bitmap = BaslerAPI.CaptureBitmap(BaslerHandle, timeout);
             }
             finally
             {
