@@ -203,7 +203,7 @@ namespace BaslerManager.Controller
         /// <summary>
         /// Backend handle of the Basler device
         /// </summary>
-        Basler.Pylon.ICamera? BaslerHandle { get; set; }
+        ICamera? BaslerHandle { get; set; }
 
         /// <summary>
         /// Indicates the camera is connected.
@@ -443,7 +443,7 @@ namespace BaslerManager.Controller
             if (!BaslerHandle.IsConnected)
                 throw new InvalidOperationException("Basler device is not connected.");
 
-            if (!(BaslerHandle.IsOpen))
+            if (!BaslerHandle.IsOpen)
                 throw new InvalidOperationException("Basler device has not been opened.");
         }
 
@@ -458,7 +458,7 @@ namespace BaslerManager.Controller
                 //First we modify pixel type, modification of pixel type can trigger exposure changes
                 SetPixelType(cameraProps);
                 SetOrientationBaseNoLock(cameraProps.FlipX, cameraProps.FlipY);
-                SetAOIhorizontalProps(cameraProps);
+                SetAOIHorizontalProps(cameraProps);
                 SetAOIVerticalProps(cameraProps);
             }
             finally
@@ -493,7 +493,7 @@ namespace BaslerManager.Controller
                 // Binning is set before the AOI, because the valid width, height and offsets
                 // depend on the current binning.
                 SetBinningProperties(cameraProps);
-                SetAOIhorizontalProps(cameraProps);
+                SetAOIHorizontalProps(cameraProps);
                 SetAOIVerticalProps(cameraProps);
                 BalanceWhiteAuto = cameraProps.BalanceWhiteAuto;
             }
@@ -543,7 +543,7 @@ namespace BaslerManager.Controller
         /// Same order as the vertical case: reset offset and width, then set width before the
         /// offset.
         /// </summary>
-        private void SetAOIhorizontalProps(ICameraAOIProperties cameraProps)
+        private void SetAOIHorizontalProps(ICameraAOIProperties cameraProps)
         {
             OffsetX = null;
             Width = null;
