@@ -192,7 +192,7 @@ internal static class BaslerGigE
     /// <summary>
     /// Sets the gamma. See <see cref="PLGigECamera.Gamma"/>.
     /// <para/>
-    /// Enable gamma Value birefly:
+    /// Enable gamma Value briefly:
     /// If <see cref="PLGigECamera.GammaEnable"/> exists, it is set to true.
     /// If <see cref="PLCamera.GammaSelector"/> exists, it is set to <see cref="PLCamera.GammaSelector.User"/>.
     /// Then tries to write <see cref="PLGigECamera.Gamma"/>.
@@ -350,7 +350,7 @@ internal static class BaslerGigE
     /// <summary>
     /// gets shutter mode. See <see cref="PLGigECamera.ShutterMode"/>.
     /// </summary>
-    /// <returns>shutter mode<br/>defalut: <see cref="BaslerManager.Enums.ShutterMode.NotAvailable"/></returns>
+    /// <returns>shutter mode<br/>default: <see cref="BaslerManager.Enums.ShutterMode.NotAvailable"/></returns>
     internal static BaslerManager.Enums.ShutterMode GetShutterMode(ICamera basler)
     {
         // A missing or unreadable parameter maps to NotAvailable rather than throwing.
@@ -494,7 +494,7 @@ internal static class BaslerGigE
     }
     #endregion
 
-    #region Prunning
+    #region Acquisition and AOI
 
     /// <summary>
     /// Sets <see cref="PLGigECamera.AcquisitionMode"/>.
@@ -1120,7 +1120,7 @@ internal static class BaslerGigE
 
     /// <summary>
     /// <para>Returns <see cref="System.Drawing.Size.Empty"/> if any param not readable</para>
-    /// Gets camera security sizes. See <see cref="PLGigECamera.WidthMax"/> and <see cref="PLGigECamera.HeightMax"/>.
+    /// Gets camera sensor sizes. See <see cref="PLGigECamera.WidthMax"/> and <see cref="PLGigECamera.HeightMax"/>.
     /// </summary>
     /// <returns>max sensor size</returns>
     internal static Size GetMaxSensorSize(ICamera basler)
